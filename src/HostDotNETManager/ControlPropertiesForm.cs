@@ -156,6 +156,7 @@ namespace HostDotNETManager
 			component = (System.ComponentModel.IComponent)dh.CreateComponent(Globals.ControlFromWindow((Microsoft.VisualC.MFC.CWnd*)control).GetType());
 			this.CopyProperties(Globals.ControlFromWindow((Microsoft.VisualC.MFC.CWnd*)control), component);
 			propertyGrid1.SelectedObject = component;
+			RestoreOldState();
 			// Set only after the grid has its object, so selection events raised while loading are
 			// ignored.
 			checkSelectedItem = true;
