@@ -42,4 +42,26 @@ public class SpySharpEventWatcherTests : ISpySharpCallback
 			Assert.Empty(names);
 		}
 	}
+
+	[Fact]
+	public void WatcherReportsEventsOfChildrenInEachContainerOfOneType()
+	{
+		using (Form form = new Form())
+		{
+			Button second = null;
+			for (int i = 0; i < 2; i++)
+			{
+				Panel panel = new Panel();
+				second = new Button();
+				panel.Controls.Add(second);
+				form.Controls.Add(panel);
+			}
+			form.Show();
+			using (new SpySharpEventWatcher("SpySharpEventWatcherTests", form, this, null))
+			{
+				second.PerformClick();
+				Assert.Same(second, parameters[names.IndexOf("Click")][0]);
+			}
+		}
+	}
 }

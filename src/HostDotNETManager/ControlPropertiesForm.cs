@@ -17,6 +17,7 @@ namespace HostDotNETManager
 		private bool checkSelectedItem;
 		private bool insidePropertyChange;
 		private System.ComponentModel.Container components;
+		private System.ComponentModel.Design.DesignSurface ds;
 		private unsafe NativeControl* control;
 	
 		/// <summary>
@@ -51,6 +52,11 @@ namespace HostDotNETManager
 		}
 
 		private void DisposeComponents() {
+
+			if (ds != null) {
+
+				ds.Dispose();
+			}
 
 			if (components != null) {
 			
@@ -133,7 +139,6 @@ namespace HostDotNETManager
 		/// </summary>
 		private unsafe void OnLoad( object sender, System.EventArgs e ) {
 	
-			DesignSurface ds = null;
 			System.ComponentModel.IComponent component = null;
 			System.Windows.Forms.Control control_ = null;
 			IDesignerHost dh = null;
@@ -282,8 +287,8 @@ namespace HostDotNETManager
 		}
 
 		/// <summary>
-		/// Disposes the container components first; the finally block makes sure the base form is
-		/// still disposed if that throws.
+		/// Disposes the design surface and the container components first; the finally block makes
+		/// sure the base form is still disposed if that throws.
 		/// </summary>
 		protected override void Dispose(bool b) {
 	

@@ -299,7 +299,7 @@ namespace HostDotNETManager
 							
 													if (imageAttribute != null) {
 								
-														image = imageAttribute.GetImage(type.GetType());
+														image = imageAttribute.GetImage(type);
 													}
 												}
 											}
@@ -434,7 +434,7 @@ namespace HostDotNETManager
 							
 								if (imageAttribute != null) {
  
-										im = imageAttribute.GetImage(type.GetType());
+										im = imageAttribute.GetImage(type);
 								}
 							}
 						}

@@ -615,27 +615,26 @@ namespace SpySharpLibrary
 			string objectType = target.GetType().Name;
 			objectArray.Add (target);
 			
-			// Only the first object of each type name has its children walked. Later objects of
-			// the same type name are still recorded, but their children are not visited. Types are
-			// keyed by short name only.
+			// Each type name is recorded once, keyed by short name only, while the children of
+			// every object are walked.
 			if (!typeTable.Contains (objectType))
 			{
 				typeTable.Add (objectType, target.GetType());
-				Control parent = target as Control;
-				ContainerControl parentContainer = null;
-				if ((parentContainer = target as ContainerControl) != null)
+			}
+			Control parent = target as Control;
+			ContainerControl parentContainer = null;
+			if ((parentContainer = target as ContainerControl) != null)
+			{
+				foreach (object child in parentContainer.Controls)
 				{
-					foreach (object child in parentContainer.Controls)
-					{
-						GetAllObjectTypes (child, typeTable, objectArray);
-					}
+					GetAllObjectTypes (child, typeTable, objectArray);
 				}
-				else if (parent != null)
+			}
+			else if (parent != null)
+			{
+				foreach (object child in parent.Controls)
 				{
-					foreach (object child in parent.Controls)
-					{
-						GetAllObjectTypes (child, typeTable, objectArray);
-					}
+					GetAllObjectTypes (child, typeTable, objectArray);
 				}
 			}
 		}
