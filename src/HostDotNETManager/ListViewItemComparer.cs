@@ -20,17 +20,13 @@ namespace HostDotNETManager
 			col=0;
 		}
 
-		public virtual int Compare(object x_, object y_) {
+		public virtual int Compare(object x, object y) {
 
-			ListViewItem x = null, y = null;
-
-			x = (ListViewItem)x_;
-			y = (ListViewItem)y_;
+			ListViewItem itemX = (ListViewItem)x;
+			ListViewItem itemY = (ListViewItem)y;
 
 			// Uses culture-sensitive comparison; a column index past an item's subitems throws.
-			int return_ = string.Compare(x.SubItems[col].Text, y.SubItems[col].Text);
-
-			return return_;
+			return string.Compare(itemX.SubItems[col].Text, itemY.SubItems[col].Text);
 		}
 	}
 }

@@ -26,32 +26,27 @@ namespace HostDotNETManager
 
 		public AssemblyName GetAssemblyName() {
 
-			AssemblyName refer_ = assembly;
-			return refer_;
+			return assembly;
 		}
 
 		public string GetName() {
 
-			string refer_ = name;
-			return refer_;
+			return name;
 		}
 
 		public string GetNamespace() {
 
-			string refer_ = namespace_;
-			return refer_;
+			return namespace_;
 		}
 
 		public bool IsFromGAC() {
 
-			bool refer_ = fromGAC;
-			return refer_;
+			return fromGAC;
 		}
 
 		public Image GetToolboxImage() {
 
-			Image refer_ = toolboxImage;
-			return refer_;
+			return toolboxImage;
 		}
 	}
 }
