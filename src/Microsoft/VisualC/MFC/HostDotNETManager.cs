@@ -32,9 +32,7 @@ namespace Microsoft.VisualC.MFC
 		{			
 			get
 			{	
-				IntPtr result;
-				result =(IntPtr)(void*) m_hWnd;
-				return result;
+				return (IntPtr)m_hWnd;
 			}
 		}
 
@@ -68,12 +66,12 @@ namespace SpySharpLibrary
 
 		/// <summary>
 		/// The tables are indexed by value: ldcOpCodes[k] loads the constant k and ldargOpCodes[k]
-		/// loads argument k. Their entries are boxed OpCodes and are cast back when emitted.
+		/// loads argument k.
 		/// </summary>
 		static SpySharpCodeGenerator() 
 		{
 			// Initialize opcodes
-			ldargOpCodes = new ValueType[]	 
+			ldargOpCodes = new OpCode[]	 
 			{ 
 				OpCodes.Ldarg_0,
 				OpCodes.Ldarg_1,
@@ -81,7 +79,7 @@ namespace SpySharpLibrary
 				OpCodes.Ldarg_3 
 				};
 			// Initialize opcodes
-			ldcOpCodes = new ValueType[] 
+			ldcOpCodes = new OpCode[] 
 			{ OpCodes.Ldc_I4_0, 
 				OpCodes.Ldc_I4_1,
 				OpCodes.Ldc_I4_2,
@@ -463,7 +461,7 @@ namespace SpySharpLibrary
 			// emits Ldc_I4 with 12 as the operand.
 			if (constantValue >=0 && constantValue <= 8)
 			{
-				generator.Emit ((OpCode)ldcOpCodes[constantValue]);
+				generator.Emit (ldcOpCodes[constantValue]);
 			}
 			else
 			{
@@ -477,7 +475,7 @@ namespace SpySharpLibrary
 			// 255. Above that, the full Ldarg form is used.
 			if (argumentIndex >=0 && argumentIndex <= 3)
 			{
-				generator.Emit ((OpCode)ldargOpCodes[argumentIndex]);
+				generator.Emit (ldargOpCodes[argumentIndex]);
 			}
 			else if (argumentIndex >=4 && argumentIndex <= 255)
 			{
@@ -490,8 +488,8 @@ namespace SpySharpLibrary
 		}
 
 
-		private static ValueType[] ldargOpCodes;
-		private static ValueType[] ldcOpCodes;
+		private static OpCode[] ldargOpCodes;
+		private static OpCode[] ldcOpCodes;
 
 
 		#region IDisposable Members and Finialize
@@ -716,7 +714,7 @@ namespace SpySharpLibrary
 
 					if(this.generator!=null)
 					{
-						((IDisposable)this.generator).Dispose();
+						this.generator.Dispose();
 					}
 
 										
