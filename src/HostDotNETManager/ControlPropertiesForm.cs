@@ -22,14 +22,14 @@ namespace HostDotNETManager
 	
 		/// <summary>
 		/// Takes the native control pointer and the state file path; if InitializeComponent throws,
-		/// b stays false and the finally block disposes the partly built form before the exception
+		/// constructed stays false and the finally block disposes the partly built form before the exception
 		/// leaves.
 		/// </summary>
-		public unsafe ControlPropertiesForm(NativeControl* control_, string saveStateFile) {
+		public unsafe ControlPropertiesForm(NativeControl* control, string saveStateFile) {
 	
-			control = control_;
+			this.control = control;
 
-			bool b = false;
+			bool constructed = false;
 
 			try {
 		
@@ -40,11 +40,11 @@ namespace HostDotNETManager
 				
 				this.saveStateFile = saveStateFile;
 
-				b = true;
+				constructed = true;
 			}
 			finally {
 			
-				if (!b) {
+				if (!constructed) {
 		
 					base.Dispose(true);
 				}
@@ -60,12 +60,7 @@ namespace HostDotNETManager
 
 			if (components != null) {
 			
-				System.IDisposable idsp = components; 
-				
-				if (idsp != null) {
-			
-					idsp.Dispose();
-				}
+				components.Dispose();
 			}
 		}
 	
@@ -140,7 +135,7 @@ namespace HostDotNETManager
 		private unsafe void OnLoad( object sender, System.EventArgs e ) {
 	
 			System.ComponentModel.IComponent component = null;
-			System.Windows.Forms.Control control_ = null;
+			System.Windows.Forms.Control view = null;
 			IDesignerHost dh = null;
 
 			LoadOldState();
@@ -149,16 +144,16 @@ namespace HostDotNETManager
 			// BeginLoad must run before View and the designer host service are read, since both
 			// come from the loaded surface.
 			ds.BeginLoad(typeof(Form));
-			control_ = (System.Windows.Forms.Control)(ds.View);
+			view = (System.Windows.Forms.Control)(ds.View);
 
-			control_.Dock   = System.Windows.Forms.DockStyle.Fill;
-			control_.Parent = panel1;
+			view.Dock   = System.Windows.Forms.DockStyle.Fill;
+			view.Parent = panel1;
 
 			dh = (IDesignerHost)ds.GetService(typeof(IDesignerHost));
 
 			// The component is created through the designer host so the grid shows design-time
 			// properties for it.
-			component = (System.ComponentModel.IComponent)dh.CreateComponent(Globals.ControlFromWindow((Microsoft.VisualC.MFC.CWnd*)control).GetType());
+			component = dh.CreateComponent(Globals.ControlFromWindow((Microsoft.VisualC.MFC.CWnd*)control).GetType());
 			this.CopyProperties(Globals.ControlFromWindow((Microsoft.VisualC.MFC.CWnd*)control), component);
 			propertyGrid1.SelectedObject = component;
 			RestoreOldState();
@@ -181,13 +176,6 @@ namespace HostDotNETManager
  
 			System.IDisposable idsp, idsp2;
   
-			ie = null;
-			ie2 = null;
-			descriptorSource = null;
-			descriptorTarget = null;
-
-			System.Exception e1 = null, e2 = null, e3 = null;
-
 			try {
 			       
 				values = new System.Collections.Hashtable();
@@ -217,9 +205,8 @@ namespace HostDotNETManager
 								}
 							}
 						}
-						catch(Exception e1_) {
+						catch(Exception e1) {
 
-							e1 = e1_;
 							System.Diagnostics.Trace.WriteLine(e1.Message);
 						}
 					}
@@ -258,9 +245,8 @@ namespace HostDotNETManager
 								}
 							}
 						}
-						catch(Exception e2_) {
+						catch(Exception e2) {
 							
-							e2 = e2_;
 							System.Diagnostics.Trace.WriteLine(e2.Message);
 						}
 					}
@@ -278,9 +264,8 @@ namespace HostDotNETManager
 
 				return true;
 			}
-			catch(Exception e_) {
+			catch(Exception e3) {
 			
-				e3 = e_;
 				System.Diagnostics.Trace.WriteLine(e3.Message);
 				return false;
 			}
@@ -290,9 +275,9 @@ namespace HostDotNETManager
 		/// Disposes the design surface and the container components first; the finally block makes
 		/// sure the base form is still disposed if that throws.
 		/// </summary>
-		protected override void Dispose(bool b) {
+		protected override void Dispose(bool disposing) {
 	
-		       	if (b) {
+		       	if (disposing) {
 		
 				try {
 		    
