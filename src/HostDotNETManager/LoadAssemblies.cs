@@ -19,38 +19,24 @@ namespace HostDotNETManager
 		/// </summary>
 		private static AssemblyName GetAssemblyName(Type typeAssemblyCache, object nameRef) {
 		
-			AssemblyName refer_ = null;
-			Object[] parameters = null, parameters1 = null,  parameters2 = null;
-
-			Exception e = null; 
+			Object[] parameters = new Object[] { nameRef };
 
 			try {
 				
-				refer_ = new AssemblyName();
+				AssemblyName name = new AssemblyName();
 				
-				parameters  = new Object[1];
-				parameters[0] = nameRef;
-				refer_.Name = (String)(typeAssemblyCache.InvokeMember("GetName", (BindingFlags.Static | BindingFlags.InvokeMethod | BindingFlags.Public), (Binder)null, (Object)null, parameters));
+				name.Name = (String)(typeAssemblyCache.InvokeMember("GetName", (BindingFlags.Static | BindingFlags.InvokeMethod | BindingFlags.Public), null, null, parameters));
 				
-				parameters1 = new Object[1];
-				parameters1[0] = nameRef;
-				refer_.Version = (System.Version)(typeAssemblyCache.InvokeMember("GetVersion", (BindingFlags.Static | BindingFlags.InvokeMethod | BindingFlags.Public), (Binder)null, (Object)null, parameters1));
+				name.Version = (System.Version)(typeAssemblyCache.InvokeMember("GetVersion", (BindingFlags.Static | BindingFlags.InvokeMethod | BindingFlags.Public), null, null, parameters));
 				
-	                        parameters2 = new Object[1];
-				parameters2[0] = nameRef;
-	                        refer_.CultureInfo = (System.Globalization.CultureInfo)(typeAssemblyCache.InvokeMember("GetCulture", (BindingFlags.Static | BindingFlags.InvokeMethod | BindingFlags.Public), (Binder)null, (Object)null, parameters2));
+				name.CultureInfo = (System.Globalization.CultureInfo)(typeAssemblyCache.InvokeMember("GetCulture", (BindingFlags.Static | BindingFlags.InvokeMethod | BindingFlags.Public), null, null, parameters));
 				
-				parameters = new Object[1];
-				parameters[0] = nameRef;
-		                refer_.SetPublicKeyToken((byte[])(typeAssemblyCache.InvokeMember("GetPublicKeyToken", (BindingFlags.Static | BindingFlags.InvokeMethod | BindingFlags.Public), (Binder)null, (Object)null, parameters)));
+				name.SetPublicKeyToken((byte[])(typeAssemblyCache.InvokeMember("GetPublicKeyToken", (BindingFlags.Static | BindingFlags.InvokeMethod | BindingFlags.Public), null, null, parameters)));
 
-				AssemblyName refer = refer_;
-
-				return refer;
+				return name;
 			}
-			catch(Exception e_) {
+			catch(Exception e) {
 			
-				e = e_;
 				System.Diagnostics.Trace.WriteLine(e.Message);
 				return null;
 			}
@@ -62,7 +48,7 @@ namespace HostDotNETManager
 		/// </summary>
 		public static void Load(ProgressBar progressBar) {
 	
-			System.Reflection.Assembly gac_del_cs;
+			System.Reflection.Assembly gacAssembly;
 			Type typeAssemblyCache, typeIAssemblyName;
 			Type[] types, types1;
 			Type type;
@@ -84,30 +70,11 @@ namespace HostDotNETManager
 			System.Drawing.ToolboxBitmapAttribute imageAttribute;
 			int k;
 			Image image; 
-			Exception e0 = null, e1 = null, e2 = null, e3 = null, e4 = null, e5 = null;
-			AssemblyName an_temp = null;
-			string temp_ = null;
+			AssemblyName previous = null;
+			string key = null;
 			
 			System.IDisposable idsp;
 
-                        gac_del_cs = null;
-                        asm = null;
-                        an = null;
-                        an_ref = null;
-			type = null;
-			image = null;
-			objs = null;
-			toolboxAttribute = null;
-			imageAttribute = null;
-			k = 0;
-			e1 = null; 
-			e2 = null;
-			e3 = null;
-			e4 = null; 
-			e5 = null;
-			an_temp = null;
-			temp_ = null;
-		
 			if (Globals.AssembliesLoaded) {
 			
 				return;
@@ -120,11 +87,11 @@ namespace HostDotNETManager
 
 			try {
 	
-				gac_del_cs = System.Reflection.Assembly.LoadFrom(GetPath()+"MyGAC.dll");
+				gacAssembly = System.Reflection.Assembly.LoadFrom(GetPath()+"MyGAC.dll");
 
 				typeAssemblyCache = null;
 				typeIAssemblyName = null;
-				types1 = gac_del_cs.GetTypes();
+				types1 = gacAssembly.GetTypes();
 
 				for (i = 0; i < types1.Length; i++) {
 	
@@ -144,34 +111,30 @@ namespace HostDotNETManager
 				// Without both types nothing is enumerated and both lists stay empty.
 				if (typeAssemblyCache != null && typeIAssemblyName != null) {
 		
-					idAssemblyCache = typeAssemblyCache.InvokeMember("CreateGACEnum", (BindingFlags.Static | BindingFlags.InvokeMethod | BindingFlags.Public), (Binder)null, (Object)null, (Object[])null);
+					idAssemblyCache = typeAssemblyCache.InvokeMember("CreateGACEnum", (BindingFlags.Static | BindingFlags.InvokeMethod | BindingFlags.Public), null, null, null);
 		       
 		       			hashTable = new Hashtable();
 		       			object result;
-					Object[] _temp_;
 
 					// Each call fills parameters[1] with the next entry through its out parameter;
 					// the loop ends on any non-zero or non-int result, or on an exception.
 					while (true) {
 
-						_temp_ = new Object[2];
-						_temp_[0] = idAssemblyCache;
-		                		_temp_[1] = null;
-						
-						parameters = _temp_;
+						parameters = new Object[2];
+						parameters[0] = idAssemblyCache;
+						parameters[1] = null;
 						
 						try {
 
-		                			result = typeAssemblyCache.InvokeMember("GetNextAssembly", (BindingFlags.Static | BindingFlags.InvokeMethod | BindingFlags.Public), (Binder)null, (Object)null, parameters);
+		                			result = typeAssemblyCache.InvokeMember("GetNextAssembly", (BindingFlags.Static | BindingFlags.InvokeMethod | BindingFlags.Public), null, null, parameters);
 
 							if (result == null || result.GetType() != typeof(int) || (int)result != 0) {
 
 								break;
 							}
 						}
-						catch(Exception e_) {
+						catch(Exception e0) {
 		
-							e0 = e_;
 							System.Diagnostics.Trace.WriteLine(e0.Message);
 		               				break;
 						}
@@ -195,39 +158,38 @@ namespace HostDotNETManager
 							// The key is the name followed by each token byte in decimal, so the
 							// same name with token bytes 183 and 122 becomes "name,183,122"; names
 							// without a token key on the name alone.
-							temp_ = an.Name;
+							key = an.Name;
 
 							if (an.GetPublicKeyToken() != null) {
 		            
 								for(int inc = 0; inc < an.GetPublicKeyToken().Length; inc++) {
 			
-									temp_ = temp_ + ",";
-									byte u_int = an.GetPublicKeyToken()[inc];
-									temp_ = temp_ + u_int.ToString();
+									key = key + ",";
+									byte tokenByte = an.GetPublicKeyToken()[inc];
+									key = key + tokenByte.ToString();
 								}
 							}
 	    
-							an_temp = (AssemblyName)(hashTable[temp_]); 
+							previous = (AssemblyName)(hashTable[key]); 
 							
-							if (an_temp == null) {
+							if (previous == null) {
 						
-								hashTable.Add(temp_, an);
+								hashTable.Add(key, an);
 							}
 							else {
 			
 								// Among duplicates only the highest version is kept, so each
 								// assembly is loaded once.
-								if (an_temp.Version < an.Version) {
+								if (previous.Version < an.Version) {
 					
-									hashTable[temp_] = an;
+									hashTable[key] = an;
 								}
 							}
 
 							continue;
 						}
-						catch(Exception e_) {
+						catch(Exception e1) {
 		
-							e1 = e_;
 							System.Diagnostics.Trace.WriteLine(e1.Message);
 							continue;
 						}
@@ -314,22 +276,19 @@ namespace HostDotNETManager
 												arrayComponents.Add(new MyComponent(an_ref, type.Name, type.Namespace, asm.GlobalAssemblyCache, image));
 											}
 										}
-										catch(Exception ei_) {
+										catch(Exception e3) {
 								
-											e3 = ei_;
 											System.Diagnostics.Trace.WriteLine(e3.Message);
 										}
 									}
 								}
-								catch(Exception ei_) {
+								catch(Exception e2) {
 								
-									e2 = ei_;
 									System.Diagnostics.Trace.WriteLine(e2.Message);
 								}
 							}
-							catch(Exception ei_) {
+							catch(Exception e4) {
 						
-								e4 = ei_;
 								System.Diagnostics.Trace.WriteLine(e4.Message);
 							}
 
@@ -349,9 +308,8 @@ namespace HostDotNETManager
 					}
 				}
 	    		}
-	    		catch(Exception e_) {
+	    		catch(Exception e5) {
 				
-				e5 = e_;
 				System.Diagnostics.Trace.WriteLine(e5.Message);
 	    		}
 		}
@@ -365,11 +323,11 @@ namespace HostDotNETManager
 
 			Type type;
 			System.Reflection.Assembly asm;
-			ArrayList bk;
+			ArrayList components;
 
 			asm = null;
 
-			bk = new ArrayList();
+			components = new ArrayList();
 
 			int i;
 
@@ -385,7 +343,7 @@ namespace HostDotNETManager
 					
 					if (((asm_.CodeBase != null) && (asm.CodeBase != null) && (asm_.CodeBase == asm.CodeBase))) {
 				
-						return bk;
+						return components;
 					}
 				}
 	
@@ -446,7 +404,7 @@ namespace HostDotNETManager
 								im = System.Drawing.ToolboxBitmapAttribute.GetImageFromResource(type, null, false);
 							}
 					
-							bk.Add(new MyComponent(assemblyName_, type.Name, type.Namespace, asm.GlobalAssemblyCache, im));
+							components.Add(new MyComponent(assemblyName_, type.Name, type.Namespace, asm.GlobalAssemblyCache, im));
 						}
 					}
 					catch(Exception e1) {
@@ -463,29 +421,25 @@ namespace HostDotNETManager
 			}
 
 			// Components are appended to the shared list only after the whole scan succeeds.
-			if (bk != null) {
+			if (components != null) {
 		
-				for(i=0; i<bk.Count; i++) {
+				for(i=0; i<components.Count; i++) {
 	 
-					arrayComponents.Add(bk[i]);
+					arrayComponents.Add(components[i]);
 				}	
 			}
 
-			return bk;
+			return components;
 		}
 
 		public static ArrayList GetAssemblies() {
 
-			ArrayList bk = arrayAssemblies;
-
-			return bk;
+			return arrayAssemblies;
 		}
 
 		public static ArrayList GetComponents() {
 
-			ArrayList bk = arrayComponents;
-
-			return bk;
+			return arrayComponents;
 		}
 	}
 }
