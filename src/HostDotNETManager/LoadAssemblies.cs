@@ -319,7 +319,7 @@ namespace HostDotNETManager
 		/// if an assembly with the same code base is already loaded, and null with errorMessage set
 		/// if loading fails. Assumes Load has already created the static lists.
 		/// </summary>
-		public static ArrayList AddAssembly(string assemblyName, ref string errorMessage) {
+		public static ArrayList AddAssembly(string fileName, ref string errorMessage) {
 
 			Type type;
 			System.Reflection.Assembly asm;
@@ -333,9 +333,9 @@ namespace HostDotNETManager
 
 			try {
 	 
-				asm = Assembly.LoadFrom(assemblyName);
+				asm = Assembly.LoadFrom(fileName);
 
-				AssemblyName assemblyName_ = asm.GetName();
+				AssemblyName assemblyName = asm.GetName();
 
 				for(i=0;i< arrayAssemblies.Count;i++) {
 
@@ -404,7 +404,7 @@ namespace HostDotNETManager
 								im = System.Drawing.ToolboxBitmapAttribute.GetImageFromResource(type, null, false);
 							}
 					
-							components.Add(new MyComponent(assemblyName_, type.Name, type.Namespace, asm.GlobalAssemblyCache, im));
+							components.Add(new MyComponent(assemblyName, type.Name, type.Namespace, asm.GlobalAssemblyCache, im));
 						}
 					}
 					catch(Exception e1) {
