@@ -22,8 +22,8 @@ namespace HostDotNETManager
 	
 		/// <summary>
 		/// Takes the native control pointer and the state file path; if InitializeComponent throws,
-		/// constructed stays false and the finally block disposes the partly built form before the exception
-		/// leaves.
+		/// constructed stays false and the finally block disposes the partly built form before the
+		/// exception leaves.
 		/// </summary>
 		public unsafe ControlPropertiesForm(NativeControl* control, string saveStateFile) {
 	
